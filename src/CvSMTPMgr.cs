@@ -130,6 +130,10 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         maxEmailSizeAllowed = sendMailInfo.smtpInfo.maxMailServerSize;
                     }
+                    if (sendMailInfo.smtpInfo.isfilterInvalidEmailsSet)
+                    {
+                        bFilterInvalidEmails = sendMailInfo.smtpInfo.filterInvalidEmails;
+                    }
                 }
                 else
                 {
