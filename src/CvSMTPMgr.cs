@@ -454,6 +454,10 @@ namespace GALLANIX.WebServer.Handlers
             {
                 email.LoadEml(emailInfo.body);
             }
+            else if (containsMimeinAttachment)
+            {
+                email.LoadEml(emailInfo.attachments[0].attachmentPath);
+            }
             else
             {
                 email.Subject = emailInfo.subject;
