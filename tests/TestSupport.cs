@@ -25,7 +25,7 @@ using Xunit;
 
 namespace SmtpManager.Tests
 {
-    public sealed record Received(string From, IReadOnlyList<string> To, MimeMessage Message);
+    public sealed record Received(string From, IReadOnlyList<string> To, MimeMessage Message, bool Secure);
 
     public sealed class SmtpPeer : IDisposable
     {
@@ -112,7 +112,7 @@ namespace SmtpManager.Tests
             public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
             {
                 MimeMessage message = MimeMessage.Load(new MemoryStream(buffer.ToArray()));
-                peer.Mails.Enqueue(new Received(transaction.From.AsAddress(), transaction.To.Select(to => to.AsAddress()).ToList(), message));
+                peer.Mails.Enqueue(new Received(transaction.From.AsAddress(), transaction.To.Select(to => to.AsAddress()).ToList(), message, context.Pipe.IsSecure));
                 return Task.FromResult(SmtpResponse.Ok);
             }
         }
