@@ -273,11 +273,11 @@ namespace GALLANIX.WebServer.Handlers
                     }
                     if (sendMailInfo?.emailInfo?.ccEmail?.Count > 0)
                     {
-                        emailAddresses += string.Join(",", (sendMailInfo.emailInfo.ccEmail.Select(x => x.emailAddress.Trim())));
+                        emailAddresses += (emailAddresses.Length > 0 ? "," : "") + string.Join(",", (sendMailInfo.emailInfo.ccEmail.Select(x => x.emailAddress.Trim())));
                     }
                     if (sendMailInfo?.emailInfo?.bccEmail?.Count > 0)
                     {
-                        emailAddresses += string.Join(",", (sendMailInfo.emailInfo.bccEmail.Select(x => x.emailAddress.Trim())));
+                        emailAddresses += (emailAddresses.Length > 0 ? "," : "") + string.Join(",", (sendMailInfo.emailInfo.bccEmail.Select(x => x.emailAddress.Trim())));
                     }
 
                     GetSenderForRecipientsReq getSenderReq = new GetSenderForRecipientsReq();
