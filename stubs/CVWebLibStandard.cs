@@ -81,9 +81,10 @@ namespace CVWebLibStandard
             return XDocument.Load(path).Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
         }
 
-        // The management server's answer to request: the T in Server/<the request's class name>.xml.
+        // The management server's answer to request: the T in Server/<the request's class name>.xml. Logs the request at level 10.
         public T ProcessMessage<T>(object request, bool waitForResponse, int timeout, int retries, string funcName) where T : new()
         {
+            new EvDebugStandardWrapper().DebugLvl("CVWebHandlerBase::ProcessMessage", 10, "Request from {0} [{1}]", funcName, XmlManagedMsg.XMLEncoder.encode(request));
             string path = Path.Combine(ServerFolder(), request.GetType().Name + ".xml");
             if (!File.Exists(path))
             {

@@ -138,6 +138,7 @@ namespace SmtpManager.Tests
     public sealed class EnvironmentScope : IDisposable
     {
         private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        private TextWriter errors;
 
         public EnvironmentScope Set(string name, string value)
         {
@@ -159,8 +160,21 @@ namespace SmtpManager.Tests
             return galaxy;
         }
 
+        // What the code writes to standard error until Dispose.
+        public StringWriter CaptureErrors()
+        {
+            errors ??= Console.Error;
+            StringWriter captured = new StringWriter();
+            Console.SetError(captured);
+            return captured;
+        }
+
         public void Dispose()
         {
+            if (errors != null)
+            {
+                Console.SetError(errors);
+            }
             foreach (KeyValuePair<string, string> variable in saved)
             {
                 Environment.SetEnvironmentVariable(variable.Key, variable.Value);
