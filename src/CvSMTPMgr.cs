@@ -1912,6 +1912,10 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         end = htmlContent.IndexOf(">", start);
                     }
+                    else
+                    {
+                        end++;
+                    }
 
                     if ((end == -1) || ((end <= start)))
                     {

@@ -165,15 +165,17 @@ namespace SmtpManager.Tests
         public void ComputeAndEmbedDiskImages_EmbedsTheLegacyMessagesImages()
         {
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "embedded-legacy.jpg"), "JPG");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "embedded-seal.png"), "PNG");
             using SmtpPeer peer = new SmtpPeer();
             CvSMTPMgr manager = Plain(peer.Port, "alice@example.com");
             int errCode = 0;
 
-            Assert.Equal("", manager.computeAndEmbedDiskImages("<p><img src=\"cid:embedded-legacy.jpg\"></p>"));
+            Assert.Equal("", manager.computeAndEmbedDiskImages("<p><img alt=\"seal\" src=\"embedded-seal.png\"/><img src=\"cid:embedded-legacy.jpg\"></p>"));
             Assert.Equal("", manager.sendMessage(ref errCode));
 
-            MimePart image = peer.Single().Message.BodyParts.OfType<MimePart>().Single(part => part.ContentId == "embedded-legacy.jpg");
-            Assert.Equal("JPG", HostedSmtpTests.Text(image));
+            MimePart[] images = peer.Single().Message.BodyParts.OfType<MimePart>().ToArray();
+            Assert.Equal("JPG", HostedSmtpTests.Text(images.Single(part => part.ContentId == "embedded-legacy.jpg")));
+            Assert.Equal("PNG", HostedSmtpTests.Text(images.Single(part => part.ContentId == "embedded-seal.png")));
         }
 
         [Collection("Environment")]
