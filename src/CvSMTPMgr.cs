@@ -644,6 +644,10 @@ namespace GALLANIX.WebServer.Handlers
             {
                 email.ReplyTo = emailInfo?.replyTo?.emailAddress?.Trim();
             }
+            else if (!string.IsNullOrEmpty(strReplyTo))
+            {
+                email.ReplyTo = strReplyTo.Trim();
+            }
 
             if (emailInfo.copySender)
             {

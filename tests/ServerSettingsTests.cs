@@ -26,19 +26,21 @@ namespace SmtpManager.Tests
             return info;
         }
 
-        [Fact]
-        public void SendSMTPMail_NoSmtpInfo_SendsWithTheServersSettingsAndSender()
+        [Theory]
+        [InlineData(false, "By SMTPClient: Email sent successfully.")]
+        [InlineData(true, "By Chilkat: Email sent successfully.")]
+        public void SendSMTPMail_NoSmtpInfo_SendsWithTheServersSettingsAndSender(bool startTLS, string sent)
         {
-            using SmtpPeer peer = new SmtpPeer();
+            using SmtpPeer peer = new SmtpPeer(startTLS ? SmtpPeer.Certificate : null);
             using EnvironmentScope environment = new EnvironmentScope();
-            environment.Galaxy(("GetSMTPInfoReq.xml", Settings(peer.Port)), ("GetSenderForRecipientsReq.xml", Sender));
+            environment.Galaxy(("GetSMTPInfoReq.xml", Settings(peer.Port, startTLS ? "<startTLS>true</startTLS>" : "")), ("GetSenderForRecipientsReq.xml", Sender));
             environment.Set("DEBUG_LEVEL", "10");
             System.IO.StringWriter log = environment.CaptureErrors();
             SendMailInfo info = WithoutSmtpInfo();
             info.emailInfo.ccEmail = Mail.Addresses("bob@example.com");
             info.emailInfo.bccEmail = Mail.Addresses("carol@example.com");
 
-            Assert.Equal((0, "By SMTPClient: Email sent successfully."), Mail.Send(info));
+            Assert.Equal((0, sent), Mail.Send(info));
 
             Received mail = peer.Single();
             Assert.Equal("reports@server.example", mail.From);
