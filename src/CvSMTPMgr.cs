@@ -503,7 +503,7 @@ namespace GALLANIX.WebServer.Handlers
                 logger.DebugLvl("cvSMTPMgr::setChilkatEmailInfo", 4, "processing html disk image");
                 if (emailInfo.ischeckForImageEmbeddedSet && emailInfo.checkForImageEmbedded)
                 {
-                    computeAndEmbedHTMLDiskImages(emailInfo.body);
+                    computeAndEmbedHTMLDiskImages(body);
                 }
             }
             catch (Exception e)
@@ -760,7 +760,7 @@ namespace GALLANIX.WebServer.Handlers
                 logger.DebugLvl("cvSMTPMgr::setSMTPClientEmailInfo", 4, "Processing html disk images");
                 if (emailInfo.ischeckForImageEmbeddedSet && emailInfo.checkForImageEmbedded)
                 {
-                    computeAndEmbedHTMLDiskImages(emailInfo.body);
+                    computeAndEmbedHTMLDiskImages(body);
                 }
             }
             catch (Exception e)

@@ -142,17 +142,25 @@ namespace SmtpManager.Tests
             Assert.False(manager.SetParam("guid", 10, "/share", "{@ab@}Have a look", "report.pdf"));
         }
 
+        // report: the body is a report file's path, whose text is the HTML.
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void SendSMTPMail_CheckForImageEmbedded_EmbedsTheImageFromTheProgramsFolder(bool chilkat)
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        public void SendSMTPMail_CheckForImageEmbedded_EmbedsTheImageFromTheProgramsFolder(bool chilkat, bool report)
         {
-            string name = $"embedded-{chilkat}.png";
+            string name = $"embedded-{chilkat}-{report}.png";
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, name), "PNG");
             using SmtpPeer peer = new SmtpPeer(SmtpPeer.Certificate);
             SendMailInfo info = Mail.To(peer.Port, "alice@example.com");
             info.smtpInfo.startTLS = chilkat;
             info.emailInfo.body = $"<p>Logo: <img src=\"cid:{name}\"></p>";
+            if (report)
+            {
+                string path = Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Reports")).FullName, name + ".html");
+                File.WriteAllText(path, info.emailInfo.body);
+                info.emailInfo.body = path;
+            }
             info.emailInfo.checkForImageEmbedded = true;
 
             Assert.Equal(0, Mail.Send(info).code);
