@@ -1578,10 +1578,11 @@ namespace GALLANIX.WebServer.Handlers
                 {
                     //email not delivered to recipient 
                     outStr = "RCPT: ";
+                    errCode = 1;
                     int cnt = 0;
                     if (cnt < smp.InnerExceptions.Length)
                     {
-                        outStr = smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
@@ -1683,7 +1684,7 @@ namespace GALLANIX.WebServer.Handlers
                     int cnt = 0;
                     if (cnt < smp.InnerExceptions.Length)
                     {
-                        outStr = smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
@@ -2083,12 +2084,18 @@ namespace GALLANIX.WebServer.Handlers
 
             string outStr = "";
             char[] delimiters = { ',', ';' };
+            int position = 0;
             foreach (string recp in strTo.Split(delimiters, StringSplitOptions.RemoveEmptyEntries))
             {
+                position++;
                 mailMessage.To.Clear();
                 if (IsValidEmail(recp.Trim()))
                 {
                     mailMessage.To.Add(new System.Net.Mail.MailAddress(recp.Trim()));
+                }
+                else
+                {
+                    continue;
                 }
                 try
                 {
@@ -2112,10 +2119,11 @@ namespace GALLANIX.WebServer.Handlers
                 {
                     //email not delivered to recipient 
                     outStr = "RCPT: ";
+                    errCode = 1;
                     int cnt = 0;
                     if (cnt < smp.InnerExceptions.Length)
                     {
-                        outStr = smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
@@ -2126,8 +2134,9 @@ namespace GALLANIX.WebServer.Handlers
                     if (retryCount < 4)
                     {
                         retryCount++;
-                        outStr = sendMessage(ref errCode);
-                        retryCount = 0;
+                        // the retry sends to this recipient and to those after it
+                        outStr = sendMessage(string.Join(",", strTo.Split(delimiters, StringSplitOptions.RemoveEmptyEntries).Skip(position - 1)), ref errCode);
+                        retryCount = 1;
                         return outStr;
                     }
                     errCode = MapErrorCode(smtpe.StatusCode);

@@ -107,6 +107,39 @@ namespace SmtpManager.Tests
         }
 
         [Fact]
+        public void SendMessage_PerRecipient_SkipsAnInvalidAddressAndRetriesATransientFailure_ThenGoesOn()
+        {
+            using SmtpPeer peer = new SmtpPeer { Transient = 1 };
+            CvSMTPMgr manager = Plain(peer.Port, "");
+            int errCode = 0;
+
+            Assert.Equal("", manager.sendMessage("operator@localhost; alice@example.com; bob@example.com", ref errCode));
+
+            Assert.Equal(0, errCode);
+            Assert.Equal(new[] { "alice@example.com", "bob@example.com" }, peer.Mails.Select(mail => mail.To.Single()));
+        }
+
+        [Theory]
+        [InlineData("whole")]
+        [InlineData("timeout")]
+        [InlineData("perRecipient")]
+        public void SendMessage_PeerRefusesTheRecipients_GivesErrorCode1AndTheFirstRefused(string send)
+        {
+            using SmtpPeer peer = new SmtpPeer(refuses: new[] { "alice@example.com", "carol@example.com" });
+            CvSMTPMgr manager = new CvSMTPMgr();
+            manager.Init();
+            manager.setTo("alice@example.com");
+            manager.setCcList("carol@example.com");
+            manager.SetParam("127.0.0.1", peer.Port, "Back end", "backend@example.com", "", "", "Status", "All jobs ran.", false, 0, false, 0);
+            int errCode = 0;
+
+            string message = send == "whole" ? manager.sendMessage(ref errCode) : send == "timeout" ? manager.sendMessage(ref errCode, 5000) : manager.sendMessage("alice@example.com", ref errCode);
+
+            Assert.Equal((1, "RCPT: <alice@example.com> ; "), (errCode, message));
+            Assert.Empty(peer.Mails);
+        }
+
+        [Fact]
         public void AddressValidation_FilterInvalidEmails_DropsWhatIsValidEmailRefuses()
         {
             using SmtpPeer peer = new SmtpPeer();

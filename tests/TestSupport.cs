@@ -36,6 +36,8 @@ namespace SmtpManager.Tests
         public ConcurrentQueue<Received> Mails { get; } = new ConcurrentQueue<Received>();
         public string User { get; private set; }
         public string Password { get; private set; }
+        // How many messages to answer with a transient failure (452) before taking them.
+        public int Transient { get; set; }
 
         // certificate: STARTTLS is offered, or with secure, TLS from the start; refuses: recipients to refuse.
         public SmtpPeer(X509Certificate2 certificate = null, bool secure = false, int port = 0, params string[] refuses)
@@ -111,6 +113,11 @@ namespace SmtpManager.Tests
 
             public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
             {
+                if (peer.Transient > 0)
+                {
+                    peer.Transient--;
+                    return Task.FromResult(new SmtpResponse(SmtpReplyCode.InsufficientStorage, "Try again later"));
+                }
                 MimeMessage message = MimeMessage.Load(new MemoryStream(buffer.ToArray()));
                 peer.Mails.Enqueue(new Received(transaction.From.AsAddress(), transaction.To.Select(to => to.AsAddress()).ToList(), message, context.Pipe.IsSecure));
                 return Task.FromResult(SmtpResponse.Ok);
