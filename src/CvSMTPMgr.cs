@@ -1345,7 +1345,11 @@ namespace GALLANIX.WebServer.Handlers
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(strAttachment))
+                    if (!string.IsNullOrEmpty(strAttachment) && !strAttachment.EndsWith(".mhtml"))
+                    {
+                        email.AddFileAttachment(strAttachment);
+                    }
+                    else if (!string.IsNullOrEmpty(strAttachment))
                     {
                         success = email.LoadEml(strAttachment);
                         if (!success)

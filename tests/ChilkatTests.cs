@@ -118,17 +118,21 @@ namespace SmtpManager.Tests
             Assert.Contains(mail.Message.BodyParts, part => part.ContentId == "pie.png");
         }
 
-        [Fact]
-        public void LegacySendMessage_InlineMhtmlOverSslOnPort465_SendsTheFile()
+        // mhtml: the attachment is an inline .mhtml file, the message; else an ordinary file to attach.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void LegacySendMessage_OverSslOnPort465_SendsTheFile(bool mhtml)
         {
             using SmtpPeer peer = new SmtpPeer(SmtpPeer.Certificate, secure: true, port: 465);
             CvSMTPMgr manager = new CvSMTPMgr();
             manager.Init();
             manager.setTo("alice@example.com");
             int errCode = 0;
+            string file = mhtml ? Mail.TempFile("dashboard.mhtml", Mhtml) : Mail.TempFile("summary.txt", "Jobs run: 42");
 
-            Assert.True(manager.SetParams("127.0.0.1", 465, "Back end", "backend@example.com", "", "", Mail.TempFile("dashboard.mhtml", Mhtml),
-                "Dashboard of the week", "<p>This week</p>", true, 1, true, 0, "", out string error), error);
+            Assert.True(manager.SetParams("127.0.0.1", 465, "Back end", "backend@example.com", "", "", file,
+                "Dashboard of the week", "<p>This week</p>", mhtml, 1, true, 0, "", out string error), error);
             Assert.Equal("Email sent successfully.", manager.sendMessage(ref errCode));
 
             Assert.Equal(0, errCode);
@@ -137,7 +141,14 @@ namespace SmtpManager.Tests
             Assert.Equal(("backend@example.com", "alice@example.com"), (mail.From, mail.To.Single()));
             Assert.Equal("Dashboard of the week", mail.Message.Subject);
             Assert.Equal("<p>This week</p>", mail.Message.HtmlBody);
-            Assert.Contains(mail.Message.BodyParts, part => part.ContentId == "pie.png");
+            if (mhtml)
+            {
+                Assert.Contains(mail.Message.BodyParts, part => part.ContentId == "pie.png");
+            }
+            else
+            {
+                Assert.Equal("Jobs run: 42", HostedSmtpTests.Text(mail.Message.Attachments.OfType<MimePart>().Single(part => part.FileName == "summary.txt")));
+            }
         }
 
         [Fact]
