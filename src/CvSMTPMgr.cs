@@ -37,7 +37,7 @@ namespace GALLANIX.WebServer.Handlers
         private NetworkCredential cred;
         private Chilkat.MailMan mailman;
         private Chilkat.Email email;
-        private static int retryCount = 1;
+        private int retryCount = 1;
         private string strTo;
         private string strReplyTo;
         private string strCc;
@@ -1598,7 +1598,7 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         retryCount++;
                         outStr = sendMessage(ref errCode, timeout);
-                        retryCount = 0;
+                        retryCount = 1;
                         return outStr;
                     }
                     errCode = MapErrorCode(smtpe.StatusCode);
@@ -1700,7 +1700,7 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         retryCount++;
                         outStr = sendMessage(ref errCode);
-                        retryCount = 0;
+                        retryCount = 1;
                         return outStr;
                     }
                     errCode = MapErrorCode(smtpe.StatusCode);
@@ -1891,7 +1891,7 @@ namespace GALLANIX.WebServer.Handlers
             try
             {
                 attachFile = new Attachment(imageFilePath);
-                attachFile.Name = imageContentType;
+                attachFile.Name = System.IO.Path.GetFileName(imageFilePath);
                 attachFile.ContentId = cidName;
 
                 ContentType cType = new ContentType(imageContentType);
@@ -1967,9 +1967,9 @@ namespace GALLANIX.WebServer.Handlers
                     start = end + 1;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                return e.Message;
             }
             return "";
         }
