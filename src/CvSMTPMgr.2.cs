@@ -37,7 +37,7 @@ namespace GALLANIX.WebServer.Handlers
         private int maxEmailSizeAllowed;
         private int connectTimeout;
         private long smtpClientEmailSize;
-        private static int retryCount = 1;
+        private int retryCount = 1;
 
         public enum MailType
         {
@@ -105,6 +105,11 @@ namespace GALLANIX.WebServer.Handlers
                     if (sendMailInfo.smtpInfo.ismaxMailServerSizeSet)
                     {
                         maxEmailSizeAllowed = sendMailInfo.smtpInfo.maxMailServerSize;
+                    }
+
+                    if (sendMailInfo.smtpInfo.isfilterInvalidEmailsSet)
+                    {
+                        bFilterInvalidEmails = sendMailInfo.smtpInfo.filterInvalidEmails;
                     }
                 }
                 else
@@ -419,6 +424,11 @@ namespace GALLANIX.WebServer.Handlers
             {
                 email.LoadEml(emailInfo.body);
             }
+            // load the single mhtml file sent as the attachment
+            else if (containsMimeinAttachment)
+            {
+                email.LoadEml(emailInfo.attachments[0].attachmentPath);
+            }
             else
             {
                 email.Subject = emailInfo.subject;
@@ -457,7 +467,7 @@ namespace GALLANIX.WebServer.Handlers
                 logger.DebugLvl("cvSMTPMgr::setChilkatEmailInfo", 4, "processing html disk image");
                 if (emailInfo.ischeckForImageEmbeddedSet && emailInfo.checkForImageEmbedded)
                 {
-                    computeAndEmbedHTMLDiskImages(emailInfo.body);
+                    computeAndEmbedHTMLDiskImages(bodyContent);
                 }
             }
             catch (Exception exception)
@@ -647,13 +657,13 @@ namespace GALLANIX.WebServer.Handlers
             }
 
             mailMessage.Body = content;
-            smtpClientEmailSize += content.Length + emailInfo.subject.Length;
+            smtpClientEmailSize += content.Length + (emailInfo.subject?.Length ?? 0);
             try
             {
                 logger.DebugLvl("cvSMTPMgr::setSMTPClientEmailInfo", 4, "Processing html disk images");
                 if (emailInfo.ischeckForImageEmbeddedSet && emailInfo.checkForImageEmbedded)
                 {
-                    computeAndEmbedHTMLDiskImages(emailInfo.body);
+                    computeAndEmbedHTMLDiskImages(content);
                 }
             }
             catch (Exception exception)
@@ -1283,7 +1293,11 @@ namespace GALLANIX.WebServer.Handlers
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(strAttachment))
+                    if (!string.IsNullOrEmpty(strAttachment) && !strAttachment.EndsWith(".mhtml"))
+                    {
+                        email.AddFileAttachment(strAttachment);
+                    }
+                    else if (!string.IsNullOrEmpty(strAttachment))
                     {
                         success = email.LoadEml(strAttachment);
                         if (!success)
@@ -1540,9 +1554,10 @@ namespace GALLANIX.WebServer.Handlers
                 catch (System.Net.Mail.SmtpFailedRecipientsException smtpFail)
                 {
                     errString = "RCPT: ";
+                    errCode = 1;
                     for (int i = 0; i < smtpFail.InnerExceptions.Length; i++)
                     {
-                        errString = smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
+                        errString += smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
                         retryCount = 1;
                         return errString;
                     }
@@ -1552,7 +1567,7 @@ namespace GALLANIX.WebServer.Handlers
                     if (retryCount < 4)
                     {
                         retryCount++; errString = sendMessage(ref errCode, timeout);
-                        retryCount = 0;
+                        retryCount = 1;
                         return errString;
                     }
                     else
@@ -1647,7 +1662,7 @@ namespace GALLANIX.WebServer.Handlers
                     errCode = 1;
                     for (int i = 0; i < smtpFail.InnerExceptions.Length; i++)
                     {
-                        errString = smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
+                        errString += smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
                         retryCount = 1;
                         return errString;
                     }
@@ -1657,7 +1672,7 @@ namespace GALLANIX.WebServer.Handlers
                     if (retryCount < 4)
                     {
                         retryCount++; errString = sendMessage(ref errCode);
-                        retryCount = 0;
+                        retryCount = 1;
                         return errString;
                     }
                     else
@@ -1864,7 +1879,7 @@ namespace GALLANIX.WebServer.Handlers
             try
             {
                 attachFile = new System.Net.Mail.Attachment(imageFilePath);
-                attachFile.Name = imageContentType;
+                attachFile.Name = Path.GetFileName(imageFilePath);
                 attachFile.ContentId = cidName;
                 ContentType thisContent = new ContentType(imageContentType);
                 attachFile.ContentType = thisContent;
@@ -1889,6 +1904,8 @@ namespace GALLANIX.WebServer.Handlers
                     int endIndex = htmlContent.IndexOf("/>", startIndex);
                     if (endIndex > htmlContent.IndexOf(">", startIndex) || endIndex == -1)
                         endIndex = htmlContent.IndexOf(">", startIndex);
+                    else
+                        endIndex++;
                     if (endIndex == -1) break;
                     if (endIndex <= startIndex) break;
                     String sImg = htmlContent.Substring(startIndex, endIndex - startIndex + 1);
@@ -1931,8 +1948,9 @@ namespace GALLANIX.WebServer.Handlers
                     startIndex = endIndex + 1;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                return ex.Message;
             }
             return "";
         }
@@ -2051,6 +2069,11 @@ namespace GALLANIX.WebServer.Handlers
                 {
                     mailMessage.To.Add(new MailAddress(mailRecipient[bCount].Trim()));
                 }
+                else
+                {
+                    bCount++;
+                    continue;
+                }
 
                 try
                 {
@@ -2072,9 +2095,10 @@ namespace GALLANIX.WebServer.Handlers
                 catch (System.Net.Mail.SmtpFailedRecipientsException smtpFail)
                 {
                     errString = "RCPT: ";
+                    errCode = 1;
                     for (int i = 0; i < smtpFail.InnerExceptions.Length; i++)
                     {
-                        errString = smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
+                        errString += smtpFail.InnerExceptions[i].FailedRecipient + " ; ";
                         retryCount = 1; return errString;
                     }
                 }
@@ -2082,8 +2106,9 @@ namespace GALLANIX.WebServer.Handlers
                 {
                     if (retryCount < 4)
                     {
-                        retryCount++; errString = sendMessage(ref errCode);
-                        retryCount = 0; return errString;
+                        // the retry sends to this recipient and to those after it
+                        retryCount++; errString = sendMessage(string.Join(",", mailRecipient.Skip(bCount)), ref errCode);
+                        retryCount = 1; return errString;
                     }
                     else
                     {
