@@ -92,7 +92,7 @@ namespace GALLANIX.WebServer.Handlers
         public bool SetParam(SendMailInfo sendMailInfo, string password,out string errorString)
         {
             errorString = string.Empty;
-            bool usechilkat = false;
+            bool containsMimeinAttachment = false;
             string inputXml = "";
             try
             {
@@ -106,7 +106,7 @@ namespace GALLANIX.WebServer.Handlers
                     if (ContainsMIMEFileInAttachment(sendMailInfo.emailInfo))
                     {
                         useChilkat = true;
-                        usechilkat = true;
+                        containsMimeinAttachment = true;
                         logger.DebugLvl("SetParam", 5, "Mime file in attachment. Using chilkat");
                         setChilkatMailServer(sendMailInfo.smtpInfo, password);
                     }
@@ -185,7 +185,7 @@ namespace GALLANIX.WebServer.Handlers
                     }
                     if (useChilkat)
                     {
-                       setChilkatEmailInfo(sendMailInfo.emailInfo, sendMailInfo.smtpInfo?.senderInfo, usechilkat);
+                       setChilkatEmailInfo(sendMailInfo.emailInfo, sendMailInfo.smtpInfo?.senderInfo, containsMimeinAttachment);
                     }
                     else
                     {
@@ -949,15 +949,15 @@ namespace GALLANIX.WebServer.Handlers
             .ToList()
             .ForEach(node =>
             {
-                string r_imageContent = node.GetAttributeValue("src", null).Replace("cid:", "");
-                r_imageContent = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), r_imageContent);
+                string imgPath = node.GetAttributeValue("src", null).Replace("cid:", "");
+                imgPath = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), imgPath);
                 if (useChilkat)
                 {
-                    email.AddRelatedFile(r_imageContent);
+                    email.AddRelatedFile(imgPath);
                 }
                 else
                 {
-                    mailMessage.Attachments.Add(getRelatedAttachment(r_imageContent, string.Empty));
+                    mailMessage.Attachments.Add(getRelatedAttachment(imgPath, string.Empty));
                 }
             });
         }
@@ -1946,21 +1946,21 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         if (imgNode.Attributes["src"] != null)
                         {
-                            string r_imageContent = imgNode.Attributes["src"].Value;
-                            string diskAccessFile = r_imageContent;
+                            string imgName = imgNode.Attributes["src"].Value;
+                            string diskAccessFile = imgName;
 
-                            if (r_imageContent.StartsWith("cid:"))
+                            if (imgName.StartsWith("cid:"))
                             {
-                                r_imageContent = r_imageContent.Replace("cid:", "");
+                                imgName = imgName.Replace("cid:", "");
                             }
-                            diskAccessFile = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), r_imageContent);
+                            diskAccessFile = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), imgName);
                             if (useChilkat)
                             {
                                 email.AddRelatedFile(diskAccessFile);
                             }
                             else
                             {
-                                EmbedDiskImage(diskAccessFile, r_imageContent, "image/jpeg");
+                                EmbedDiskImage(diskAccessFile, imgName, "image/jpeg");
                             }
                         }
                     }
@@ -2027,15 +2027,15 @@ namespace GALLANIX.WebServer.Handlers
             // Return true if strIn is in valid e-mail format. 
             try
             {
-                bool iseemailMatch = Regex.IsMatch(strIn,
+                bool isEmailMatch = Regex.IsMatch(strIn,
                      @"^(?("")(""[^""]+?""@)|(([0-9a-z_]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))" +
       @"(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9]{2,17}))$",
       RegexOptions.IgnoreCase);
-                if (!iseemailMatch)
+                if (!isEmailMatch)
                 {
                     logger.DebugLvl("IsValidEmail", 1, "Email address " + strIn + " not valid");
                 }
-                return iseemailMatch;
+                return isEmailMatch;
             }
             catch (Exception e)
             {
