@@ -484,8 +484,7 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         if (relatedFile.isdataSet && relatedFile.isattachmentNameSet)
                         {
-                            string cid = string.Empty;
-                            cid = "cid:" + email.AddRelatedData(relatedFile.attachmentName, relatedFile.data);
+                            string cid = "cid:" + email.AddRelatedData(relatedFile.attachmentName, relatedFile.data);
                             //If it is a Report email then replace the embedded image names with the Content ID generated
                             if (emailInfo.isisReportSet && emailInfo.isReport)
                             {
@@ -503,7 +502,6 @@ namespace GALLANIX.WebServer.Handlers
                                 }
                                 else
                                 {
-                                    var cid = string.Empty;
                                     //If the name of the data is not same as the name of the file then specify the name so that it is accessible.
                                     if (relatedFile.isattachmentNameSet && !string.IsNullOrWhiteSpace(relatedFile.attachmentName) &&
                                         relatedFile.attachmentName != Path.GetFileName(relatedFile.attachmentPath))
@@ -512,7 +510,7 @@ namespace GALLANIX.WebServer.Handlers
                                     }
                                     else
                                     {
-                                        cid = "cid:" + email.AddRelatedFile(relatedFile.attachmentPath);
+                                        var cid = "cid:" + email.AddRelatedFile(relatedFile.attachmentPath);
                                         // If it is a Report email then replace the embedded image names with the Content ID generated
                                         if (emailInfo.isisReportSet && emailInfo.isReport)
                                         {

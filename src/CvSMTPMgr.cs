@@ -520,8 +520,7 @@ namespace GALLANIX.WebServer.Handlers
                     {
                         if (attachment.isdataSet && attachment.isattachmentNameSet)
                         {
-                            string cid = string.Empty;
-                            cid = "cid:" + email.AddRelatedData(attachment.attachmentName, attachment.data);
+                            string cid = "cid:" + email.AddRelatedData(attachment.attachmentName, attachment.data);
                             if (emailInfo.isisReportSet && emailInfo.isReport)
                             {
                                 string imgsrc = "cid:" + attachment.attachmentName;
@@ -536,14 +535,13 @@ namespace GALLANIX.WebServer.Handlers
                                 logger.DebugLvl("cvSMTPMgr::setChilkatEmailInfo", 1, "Embedding file is still locked after waiting for 10 seconds, skipping path: " + attachment.attachmentPath);
                                 continue;
                             }
-                            string cid = string.Empty;
                             if ((attachment.isattachmentNameSet) && (!string.IsNullOrWhiteSpace(attachment.attachmentName)) && attachment.attachmentName != System.IO.Path.GetFileName(attachment.attachmentPath))
                             {
                                 email.AddRelatedFile2(attachment.attachmentPath, attachment.attachmentName);
                             }
                             else
                             {
-                                cid = "cid:" + email.AddRelatedFile(attachment.attachmentPath);
+                                string cid = "cid:" + email.AddRelatedFile(attachment.attachmentPath);
                                 if (emailInfo.isisReportSet && emailInfo.isReport)
                                 {
                                     string imgsrc = "cid:" + attachment.attachmentName;
@@ -891,7 +889,7 @@ namespace GALLANIX.WebServer.Handlers
             htmlDoc.LoadHtml(text);
             if (htmlDoc?.DocumentNode?.ChildNodes?.Count == 1)
             {
-                return htmlDoc?.DocumentNode?.ChildNodes?[0]?.InnerText?.Trim() == text.Trim() ? false : true;
+                return htmlDoc?.DocumentNode?.ChildNodes?[0]?.InnerText?.Trim() != text.Trim();
             }
             return true;
         }
@@ -1380,7 +1378,7 @@ namespace GALLANIX.WebServer.Handlers
                         mailman.SmtpUsername = strUsername;
                         mailman.SmtpPassword = strPassword;
                     }
-                    mailman.SmtpSsl = isSSL == 1 ? true : false;
+                    mailman.SmtpSsl = isSSL == 1;
                     mailman.StartTLS = false;
 
                     if (!string.IsNullOrEmpty(strTo))
@@ -1583,10 +1581,9 @@ namespace GALLANIX.WebServer.Handlers
                     //email not delivered to recipient 
                     outStr = "RCPT: ";
                     errCode = 1;
-                    int cnt = 0;
-                    if (cnt < smp.InnerExceptions.Length)
+                    if (smp.InnerExceptions.Length > 0)
                     {
-                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[0].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
@@ -1685,10 +1682,9 @@ namespace GALLANIX.WebServer.Handlers
                     //email not delivered to recipient 
                     outStr = "RCPT: ";
                     errCode = 1;
-                    int cnt = 0;
-                    if (cnt < smp.InnerExceptions.Length)
+                    if (smp.InnerExceptions.Length > 0)
                     {
-                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[0].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
@@ -1947,13 +1943,12 @@ namespace GALLANIX.WebServer.Handlers
                         if (imgNode.Attributes["src"] != null)
                         {
                             string imgName = imgNode.Attributes["src"].Value;
-                            string diskAccessFile = imgName;
 
                             if (imgName.StartsWith("cid:"))
                             {
                                 imgName = imgName.Replace("cid:", "");
                             }
-                            diskAccessFile = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), imgName);
+                            string diskAccessFile = System.IO.Path.Combine(Uri.UnescapeDataString(new UriBuilder(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Path), imgName);
                             if (useChilkat)
                             {
                                 email.AddRelatedFile(diskAccessFile);
@@ -2124,10 +2119,9 @@ namespace GALLANIX.WebServer.Handlers
                     //email not delivered to recipient 
                     outStr = "RCPT: ";
                     errCode = 1;
-                    int cnt = 0;
-                    if (cnt < smp.InnerExceptions.Length)
+                    if (smp.InnerExceptions.Length > 0)
                     {
-                        outStr += smp.InnerExceptions[cnt].FailedRecipient + " ; ";
+                        outStr += smp.InnerExceptions[0].FailedRecipient + " ; ";
                         retryCount = 1;
                         return outStr;
                     }
